@@ -133,7 +133,7 @@ namespace UltimateRevive
                 player,
                 DeathType.CadaverBloom,
                 networkObjectId,
-                allowOutOfRoundAttach: false
+                isReadyForRevive: false
             );
 
             // Sent after the entry and marker are filled so clients receive the complete state.

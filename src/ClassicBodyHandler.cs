@@ -673,7 +673,7 @@ public static class ClassicBodyHandler
             entry.RagdollBody = null;
             entry.DeadBody = null;
 
-            bool spawned = TombManager.TrySpawnTombForPlayer(player, tombPos, reason, forceEnabled: true);
+            bool spawned = TombManager.TrySpawnTombForPlayer(player, tombPos, reason, bypassFallbackConfig: true);
             Plugin.Log?.LogInfo($"[ClassicBody] Replaced classic body with tomb player={playerId} spawned={spawned}");
         }
         finally

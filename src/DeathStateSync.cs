@@ -210,7 +210,7 @@ namespace UltimateRevive
                         var origin = masked.GetComponent<MaskedOriginInfo>() ?? masked.gameObject.AddComponent<MaskedOriginInfo>();
                         // Only an unknown or natural origin is overwritten, so other recorded
                         // origins survive.
-                        if (origin.Origin == MaskedOrigin.None || origin.Origin == MaskedOrigin.NaturalSpawn)
+                        if (origin.Origin == MaskedOrigin.Unknown || origin.Origin == MaskedOrigin.NaturalSpawn)
                             origin.Origin = MaskedOrigin.ConvertedByMaskedEnemy;
                         origin.FormerPlayerClientId = entry.PlayerClientId;
                     }

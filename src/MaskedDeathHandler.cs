@@ -383,7 +383,7 @@ public static class MaskedDeathHandler
                 player,
                 spawnPosition,
                 "MaskedKilled:replaceWithTomb",
-                forceCleanup: true);
+                bypassFallbackConfig: true);
 
             Plugin.Log?.LogInfo($"[Masked] Replaced dead masked with tomb player={playerId} spawned={spawned}");
         }

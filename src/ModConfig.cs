@@ -149,7 +149,7 @@ public static class ModConfig
 
             // Limit changes also trigger quota scheduling, but only while quota revive is enabled.
             if ((quotaConfigChanged || limitConfigChanged) && EnableQuotaRevive)
-                QuotaReviveService.TryScheduleQuotaRevives(force: false);
+                QuotaReviveService.TryScheduleQuotaRevives(deferOneFrameIfZeroDelay: false);
         }
     }
 

@@ -53,12 +53,12 @@ public static class ReviveAPI
         // rules, not whether some specific player could revive right now.
         var canRevive = ReviveRules.CanReviveEntry(
             entry,
-            reviverPlayer: null,
-            checkObject: false,
-            blockedReason: out var blockedReason,
-            secondsLeftOverride: null,
-            requireSourceReady: true,
-            skipDeadCheck: false);
+            reviver: null,
+            checkClientDistance: false,
+            reason: out var blockedReason,
+            raycastDistance: null,
+            checkBodyHeld: true,
+            ignoreExpiration: false);
 
         // Only classic bodies can be held; the ragdoll check also catches a body carried by a
         // player or an enemy when the entry flag is not set.
@@ -109,14 +109,14 @@ public static class ReviveAPI
     /// <returns>True if the revival was attempted; False if blocked by revival rules.</returns>
     public static bool TryRevive(int targetPlayerClientId, PlayerControllerB? reviver = null)
     {
-        // checkObject is false, so callers can revive without anyone standing at the body or tomb.
+        // checkClientDistance is false, so callers can revive without anyone standing at the body or tomb.
         var canRevive = ReviveRules.CanRevivePlayer(
             targetPlayerClientId,
             reviver,
-            checkObject: false,
-            blockedReason: out _,
-            logReason: true,
-            logRevealableHost: false);
+            checkClientDistance: false,
+            reason: out _,
+            checkBodyHeld: true,
+            ignoreExpiration: false);
 
         if (!canRevive)
             return false;

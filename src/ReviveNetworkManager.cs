@@ -486,10 +486,10 @@ namespace UltimateRevive
 
             // Do not accept a new hold on an already-dead target past the revive window
             // (the normal gate at ProcessReviveRequest will reject with "time expired").
-            if (!ReviveState.Active || !ReviveState.TryGetEntry(targetPlayerId, out PlayerDeathEntry entry) || entry.DeathType == DeathType.Unknown)
+            if (!ReviveState.Active || !ReviveState.TryGetEntry(targetPlayerId, out PlayerDeathEntry entry) || entry.DeathType == DeathType.None)
             {
                 // No hold is recorded while ReviveState is inactive, or for a target with no death
-                // entry or with DeathType.Unknown.
+                // entry or with DeathType.None.
                 return;
             }
 
@@ -506,7 +506,7 @@ namespace UltimateRevive
                 const double revivalGraceSeconds = 0.25d;
                 if (elapsed > ModConfig.TimeUntilCannotBeRevived + revivalGraceSeconds)
                 {
-                    Plugin.DebugLog($"[Network] Ignored BeginReviveHold reviver={reviverPlayerId} target={targetPlayerId} (already expired elapsed={elapsed:0.2}s)");
+                    Plugin.DebugLog($"[Network] Ignored BeginReviveHold reviver={reviverPlayerId} target={targetPlayerId} (already expired elapsed={elapsed:0.00}s)");
                     return;
                 }
             }

@@ -776,7 +776,7 @@ namespace UltimateRevive
             var sources = new[]
             {
                 (ModConfig.DeathTombAssetBundlePath, true),
-                ("exampledev-UltimateRevive/sm_tombstone_3_dark_rip.bundle", false)
+                (ModConfig.DefaultDeathTombBundlePath, false)
             };
 
             foreach (var source in sources)

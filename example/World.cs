@@ -1,0 +1,163 @@
+// The small world the game would load, built the same way on every peer: network manager, the round
+// singletons, a floor, the ship (spawn points, bounds, teleporter, map screen, terminal), the
+// facility's AI nodes, the corpse prefab and the players.
+using System;
+using GameNetcodeStuff;
+using TMPro;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Example
+{
+    internal sealed class World
+    {
+        public NetworkManager Network;
+        public StartOfRound Round;
+        public RoundManager RoundManager;
+        public HUDManager Hud;
+        public PlayerControllerB[] Players;
+        public PlayerControllerB Local;
+        private GameObject _prefabs;
+        private string _lastCursorTip = string.Empty;
+
+        public static World Build(string[] playerNames, int localIndex)
+        {
+            World world = new World();
+            world.Network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+            GameNetworkManager gameNetwork = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
+
+            GameObject floor = new GameObject("Floor") { layer = LayerMask.NameToLayer("Room") };
+            BoxCollider floorBox = floor.AddComponent<BoxCollider>();
+            floorBox.center = new Vector3(0f, -0.5f, 0f);
+            floorBox.size = new Vector3(1000f, 1f, 1000f);
+
+            world._prefabs = new GameObject("Prefabs");
+            world._prefabs.SetActive(false);
+
+            world.Round = NetworkedObject("StartOfRound").AddComponent<StartOfRound>();
+            world.Round.ragdollGrabbableObjectPrefab = world.CorpsePrefab();
+            world.Round.middleOfShipNode = new GameObject("MiddleOfShip").transform;
+            GameObject ship = new GameObject("ShipBounds");
+            BoxCollider bounds = ship.AddComponent<BoxCollider>();
+            bounds.isTrigger = true;
+            bounds.center = new Vector3(0f, 2f, 0f);
+            bounds.size = new Vector3(12f, 4f, 12f);
+            world.Round.shipBounds = bounds;
+
+            world.RoundManager = NetworkedObject("RoundManager").AddComponent<RoundManager>();
+            world.RoundManager.insideAINodes = new GameObject[4];
+            for (int i = 0; i < world.RoundManager.insideAINodes.Length; i++)
+            {
+                world.RoundManager.insideAINodes[i] = new GameObject("AINode" + i);
+                world.RoundManager.insideAINodes[i].transform.position = new Vector3(40f + 5f * i, 0f, 40f);
+            }
+
+            world.Hud = NetworkedObject("HUDManager").AddComponent<HUDManager>();
+            world.Hud.tipsPanelHeader = new GameObject("TipHeader").AddComponent<TextMeshProUGUI>();
+            world.Hud.tipsPanelBody = new GameObject("TipBody").AddComponent<TextMeshProUGUI>();
+            new GameObject("SoundManager").AddComponent<SoundManager>().playerVoicePitchTargets = new float[playerNames.Length];
+
+            world.Players = new PlayerControllerB[playerNames.Length];
+            world.Round.playerSpawnPositions = new Transform[playerNames.Length];
+            world.Round.allPlayerObjects = new GameObject[playerNames.Length];
+            for (int i = 0; i < playerNames.Length; i++)
+            {
+                Transform spawn = new GameObject("SpawnPosition" + i).transform;
+                spawn.position = new Vector3(-2.25f + 1.5f * i, 0f, -2f);
+                world.Round.playerSpawnPositions[i] = spawn;
+                world.Players[i] = Player(i, playerNames[i], spawn.position);
+                world.Round.allPlayerObjects[i] = world.Players[i].gameObject;
+            }
+
+            world.Round.allPlayerScripts = world.Players;
+            world.Round.connectedPlayersAmount = playerNames.Length - 1;
+            world.Local = world.Players[localIndex];
+            gameNetwork.localPlayerController = world.Local;
+            return world;
+        }
+
+        private static GameObject NetworkedObject(string name)
+        {
+            GameObject go = new GameObject(name);
+            go.AddComponent<NetworkObject>();
+            return go;
+        }
+
+        private static PlayerControllerB Player(int index, string name, Vector3 position)
+        {
+            GameObject go = NetworkedObject("Player" + index);
+            go.layer = LayerMask.NameToLayer("Player");
+            go.transform.position = position;
+            PlayerControllerB player = go.AddComponent<PlayerControllerB>();
+            player.playerClientId = (ulong)index;
+            player.playerUsername = name;
+            player.thisController = go.AddComponent<CharacterController>();
+            player.thisController.center = new Vector3(0f, 0.9f, 0f);
+            player.thisController.radius = 0.4f;
+            player.thisController.height = 1.8f;
+
+            GameObject camera = new GameObject("PlayerCamera");
+            camera.transform.SetParent(go.transform, false);
+            camera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+            player.gameplayCamera = camera.AddComponent<Camera>();
+            player.cursorTip = new GameObject("CursorTip").AddComponent<TextMeshProUGUI>();
+            player.cursorIcon = new GameObject("CursorIcon").AddComponent<Image>();
+            player.helmetLight = camera.AddComponent<Light>();
+            player.statusEffectAudio = go.AddComponent<AudioSource>();
+            GameObject radarDot = new GameObject("MapDot") { layer = LayerMask.NameToLayer("MapRadar") };
+            radarDot.transform.SetParent(go.transform, false);
+            player.mapRadarDotAnimator = radarDot.AddComponent<Animator>();
+            return player;
+        }
+
+        /// <summary>The grabbable half of a corpse: a prop on the Props layer with its collider and scan node.</summary>
+        private GameObject CorpsePrefab()
+        {
+            GameObject prefab = new GameObject("RagdollGrabbableObject") { layer = LayerMask.NameToLayer("Props"), tag = "PhysicsProp" };
+            prefab.transform.SetParent(_prefabs.transform, false);
+            prefab.AddComponent<NetworkObject>();
+            BoxCollider box = prefab.AddComponent<BoxCollider>();
+            box.center = new Vector3(0f, 0.2f, 0f);
+            box.size = new Vector3(0.6f, 0.4f, 1.8f);
+            RagdollGrabbableObject grabbable = prefab.AddComponent<RagdollGrabbableObject>();
+            grabbable.itemProperties = ScriptableObject.CreateInstance<Item>();
+            grabbable.itemProperties.itemName = "Body";
+            grabbable.itemProperties.twoHanded = true;
+            GameObject scanNode = new GameObject("ScanNode") { layer = LayerMask.NameToLayer("ScanNode") };
+            scanNode.transform.SetParent(prefab.transform, false);
+            scanNode.AddComponent<ScanNodeProperties>();
+            Network.AddNetworkPrefab(prefab);
+            return prefab;
+        }
+
+        public void StartNetwork(Options options)
+        {
+            Network.StartHost();
+        }
+
+        /// <summary>Prints the local player's cursor tip whenever it changes.</summary>
+        public void AfterFrame()
+        {
+            string tip = Local.cursorTip.text ?? string.Empty;
+            if (tip != _lastCursorTip)
+            {
+                _lastCursorTip = tip;
+                Console.WriteLine("[Cursor] " + (tip.Length == 0 ? "(none)" : tip.Replace("\n", " | ")));
+            }
+        }
+
+        public PlayerControllerB FindPlayer(string name)
+        {
+            foreach (PlayerControllerB player in Players)
+            {
+                if (string.Equals(player.playerUsername, name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return player;
+                }
+            }
+
+            throw new ArgumentException($"No player named '{name}'.");
+        }
+    }
+}
