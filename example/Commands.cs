@@ -3,7 +3,10 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using BepInEx.Bootstrap;
 using GameNetcodeStuff;
+using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Example
 {
@@ -18,6 +21,16 @@ namespace Example
             _table = new Dictionary<string, Action<string[]>>(StringComparer.OrdinalIgnoreCase)
             {
                 ["status"] = _ => Status(),
+                ["kill"] = Kill,
+                ["damage"] = a => _world.FindPlayer(a[0]).DamagePlayer(int.Parse(a[1], CultureInfo.InvariantCulture)),
+                ["look"] = Look,
+                ["hold"] = _ => Keyboard.current.Press("h"),
+                ["release"] = _ => Keyboard.current.Release("h"),
+                ["grab"] = _ => Grab(),
+                ["drop"] = _ => Drop(),
+                ["config"] = Config,
+                ["land"] = _ => _world.RoundManager.FinishGeneratingNewLevelClientRpc(),
+                ["leave"] = _ => Leave(),
                 ["quit"] = _ => Quit = true
             };
         }
@@ -42,7 +55,7 @@ namespace Example
             {
                 command(words[1..]);
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException)
+            catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is KeyNotFoundException)
             {
                 Console.WriteLine("Error: " + e.Message);
             }
@@ -52,9 +65,61 @@ namespace Example
         {
             foreach (PlayerControllerB p in _world.Players)
             {
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Status] {0,-8} client={1} {2,-5} health={3,-3} pos={4}",
-                    p.playerUsername, p.playerClientId, p.isPlayerDead ? "dead" : "alive", p.health, p.transform.position));
+                GameObject remains = _world.RemainsOf(p);
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Status] {0,-8} client={1} {2,-5} health={3,-3} pos={4} remains={5}",
+                    p.playerUsername, p.playerClientId, p.isPlayerDead ? "dead" : "alive", p.health, p.transform.position,
+                    remains == null ? "none" : remains.name + "@" + remains.transform.position));
             }
+        }
+
+        /// <summary>kill &lt;player&gt; [nobody]: the player dies, leaving a body unless "nobody".</summary>
+        private void Kill(string[] args)
+        {
+            PlayerControllerB player = _world.FindPlayer(args[0]);
+            bool spawnBody = args.Length < 2 || !string.Equals(args[1], "nobody", StringComparison.OrdinalIgnoreCase);
+            player.KillPlayer(Vector3.zero, spawnBody);
+            Console.WriteLine($"[Game] {player.playerUsername} died{(spawnBody ? "" : " without a body")}.");
+        }
+
+        /// <summary>look &lt;player&gt; [distance]: the local player walks up to that player's remains and aims at them.</summary>
+        private void Look(string[] args)
+        {
+            PlayerControllerB player = _world.FindPlayer(args[0]);
+            float distance = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : 2f;
+            GameObject target = _world.RemainsOf(player) ?? player.gameObject;
+            _world.LookAt(target, distance);
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Game] {0} looks at {1} from {2:0.0} m.",
+                _world.Local.playerUsername, target.name, distance));
+        }
+
+        private void Grab()
+        {
+            _world.Local.BeginGrabObject();
+            GrabbableObject held = _world.Local.currentlyHeldObjectServer;
+            Console.WriteLine(held == null
+                ? "[Game] Nothing was picked up."
+                : string.Format(CultureInfo.InvariantCulture, "[Game] {0} holds {1}; carry weight {2:0.00}.", _world.Local.playerUsername, held.name, _world.Local.carryWeight));
+        }
+
+        private void Drop()
+        {
+            _world.Local.DiscardHeldObject();
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Game] {0} dropped what they held; carry weight {1:0.00}.", _world.Local.playerUsername, _world.Local.carryWeight));
+        }
+
+        /// <summary>config &lt;section&gt; &lt;key&gt; &lt;value&gt;: a live change of the plug-in's setting, as a config menu makes it.</summary>
+        private void Config(string[] args)
+        {
+            BepInEx.Configuration.ConfigEntryBase entry = Chainloader.PluginInfos["chaps.UltimateRevive"].Instance.Config[args[0], args[1]];
+            entry.SetSerializedValue(string.Join(' ', args[2..]));
+            Console.WriteLine($"[Config] {args[0]}.{args[1]} = {entry.BoxedValue}");
+        }
+
+        /// <summary>The round ends and the ship goes back to orbit, where dead players come back.</summary>
+        private void Leave()
+        {
+            _world.Round.EndOfGameClientRpc(0, 0, _world.Players.Length, 0);
+            _world.Round.ReviveDeadPlayers();
         }
     }
 }

@@ -147,6 +147,60 @@ namespace Example
             }
         }
 
+        /// <summary>What is left of a dead player: the corpse's grabbable half, or the dead body itself (a tomb).</summary>
+        public GameObject RemainsOf(PlayerControllerB player)
+        {
+            if (player.deadBody == null)
+            {
+                return null;
+            }
+
+            GrabbableObject grabbable = player.deadBody.grabBodyObject;
+            return grabbable != null ? grabbable.gameObject : player.deadBody.gameObject;
+        }
+
+        /// <summary>
+        /// The local player walks to the given horizontal distance from the target (from the side
+        /// they stand on) and aims the camera at the middle of its solid colliders.
+        /// </summary>
+        public void LookAt(GameObject target, float distance)
+        {
+            Vector3 aim = AimPoint(target);
+            Vector3 foot = new Vector3(aim.x, target.transform.position.y, aim.z);
+            Vector3 away = Local.transform.position - foot;
+            away.y = 0f;
+            if (away.sqrMagnitude < 1e-4f)
+            {
+                away = Vector3.back;
+            }
+
+            Local.transform.position = foot + away.normalized * distance;
+            Local.transform.rotation = Quaternion.LookRotation(-away, Vector3.up);
+            Transform camera = Local.gameplayCamera.transform;
+            camera.rotation = Quaternion.LookRotation(aim - camera.position, Vector3.up);
+        }
+
+        private static Vector3 AimPoint(GameObject target)
+        {
+            Collider[] colliders = target.GetComponentsInChildren<Collider>();
+            Collider[] solid = Array.FindAll(colliders, c => c.enabled && !c.isTrigger);
+            Collider[] used = solid.Length > 0 ? solid : Array.FindAll(colliders, c => c.enabled);
+            if (used.Length == 0)
+            {
+                return target.transform.position + Vector3.up * 0.5f;
+            }
+
+            Vector3 min = used[0].bounds.min;
+            Vector3 max = used[0].bounds.max;
+            foreach (Collider c in used)
+            {
+                min = Vector3.Min(min, c.bounds.min);
+                max = Vector3.Max(max, c.bounds.max);
+            }
+
+            return (min + max) * 0.5f;
+        }
+
         public PlayerControllerB FindPlayer(string name)
         {
             foreach (PlayerControllerB player in Players)

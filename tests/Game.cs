@@ -144,6 +144,14 @@ namespace UltimateRevive.Tests
             }
         }
 
+        /// <summary>The ship lands on a new level, which starts the plug-in's round.</summary>
+        public Game Land()
+        {
+            Send("land");
+            WaitFor("[ReviveLimits] Mode=");
+            return this;
+        }
+
         /// <summary>Asks for the status table and returns the player's line.</summary>
         public string Status(string player)
         {

@@ -42,6 +42,17 @@ namespace BepInEx.Configuration
 
         internal string Serialize() => ConfigFile.ToText(BoxedValue);
 
+        /// <summary>Sets the value from its text form, as a config editor does.</summary>
+        public void SetSerializedValue(string value)
+        {
+            if (!ConfigFile.TryParse(value, SettingType, out object parsed))
+            {
+                throw new System.FormatException($"'{value}' is not a valid {SettingType.Name}.");
+            }
+
+            BoxedValue = parsed;
+        }
+
         internal bool TryLoad(string text)
         {
             if (!ConfigFile.TryParse(text, SettingType, out object value))
@@ -119,6 +130,10 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
+
+        public ConfigEntryBase this[string section, string key] =>
+            _entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key)
+            ?? throw new KeyNotFoundException($"No setting {section}.{key}.");
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 

@@ -31,6 +31,15 @@ public class GrabbableObject : NetworkBehaviour
     {
     }
 
+    /// <summary>Held items do not collide.</summary>
+    public void EnablePhysics(bool enable)
+    {
+        foreach (Collider collider in GetComponentsInChildren<Collider>(true))
+        {
+            collider.enabled = enable;
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Update()
     {
@@ -108,6 +117,11 @@ public class RagdollGrabbableObject : GrabbableObject
     {
         ragdoll = corpse;
         corpse.grabBodyObject = this;
+        ScanNodeProperties scanNode = GetComponentInChildren<ScanNodeProperties>(true);
+        if (scanNode != null && corpse.playerScript != null)
+        {
+            scanNode.headerText = corpse.playerScript.playerUsername;
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

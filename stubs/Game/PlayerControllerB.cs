@@ -176,6 +176,7 @@ namespace GameNetcodeStuff
             prop.playerHeldBy = this;
             prop.isHeld = true;
             prop.parentObject = transform;
+            prop.EnablePhysics(false);
             prop.GrabItem();
         }
 
@@ -208,6 +209,7 @@ namespace GameNetcodeStuff
             prop.parentObject = null;
             Vector3 ahead = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
             prop.transform.position = placeObject ? placePosition : transform.position + ahead;
+            prop.EnablePhysics(true);
             prop.DiscardItem();
         }
 

@@ -153,6 +153,10 @@ public class RoundManager : NetworkBehaviour
     public void FinishGeneratingNewLevelClientRpc()
     {
         SendClientRpc(nameof(FinishGeneratingNewLevelClientRpc));
+        StartOfRound round = StartOfRound.Instance;
+        round.inShipPhase = false;
+        round.shipIsLeaving = false;
+        round.shipHasLanded = true;
     }
 
     /// <summary>Records a scrap item brought into the ship this round.</summary>
