@@ -29,6 +29,8 @@ namespace Example
                 ["grab"] = _ => Grab(),
                 ["drop"] = _ => Drop(),
                 ["config"] = Config,
+                ["target"] = a => Target(_world.FindPlayer(a[0])),
+                ["teleport"] = _ => _world.Teleporter.PressTeleportButtonOnLocalClient(),
                 ["land"] = _ => _world.RoundManager.FinishGeneratingNewLevelClientRpc(),
                 ["leave"] = _ => Leave(),
                 ["quit"] = _ => Quit = true
@@ -88,8 +90,15 @@ namespace Example
             float distance = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : 2f;
             GameObject target = _world.RemainsOf(player) ?? player.gameObject;
             _world.LookAt(target, distance);
-            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Game] {0} looks at {1} from {2:0.0} m.",
-                _world.Local.playerUsername, target.name, distance));
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Game] {0} looks at {1} ({2}) from {3:0.0} m.",
+                _world.Local.playerUsername, target.name, World.IsSolid(target) ? "solid" : "passable", distance));
+        }
+
+        /// <summary>target &lt;player&gt;: the ship's map screen switches to that player.</summary>
+        private void Target(PlayerControllerB player)
+        {
+            _world.Round.mapScreen.targetedPlayer = player;
+            Console.WriteLine($"[Map] Monitoring {player.playerUsername}.");
         }
 
         private void Grab()

@@ -16,6 +16,7 @@ namespace Example
         public StartOfRound Round;
         public RoundManager RoundManager;
         public HUDManager Hud;
+        public ShipTeleporter Teleporter;
         public PlayerControllerB[] Players;
         public PlayerControllerB Local;
         private GameObject _prefabs;
@@ -45,6 +46,12 @@ namespace Example
             bounds.size = new Vector3(12f, 4f, 12f);
             world.Round.shipBounds = bounds;
 
+            world.Round.mapScreen = NetworkedObject("MapScreen").AddComponent<ManualCameraRenderer>();
+            world.Teleporter = NetworkedObject("Teleporter").AddComponent<ShipTeleporter>();
+            world.Teleporter.teleporterPosition = world.Teleporter.transform;
+            // Bodies beam in 2.6 m above the ship floor, which the plug-in's tomb offset corrects.
+            world.Teleporter.transform.position = new Vector3(0f, 2.6f, 3f);
+
             world.RoundManager = NetworkedObject("RoundManager").AddComponent<RoundManager>();
             world.RoundManager.insideAINodes = new GameObject[4];
             for (int i = 0; i < world.RoundManager.insideAINodes.Length; i++)
@@ -71,6 +78,12 @@ namespace Example
             }
 
             world.Round.allPlayerScripts = world.Players;
+            foreach (PlayerControllerB player in world.Players)
+            {
+                world.Round.mapScreen.radarTargets.Add(new TransformAndName(player.transform, player.playerUsername));
+            }
+
+            world.Round.mapScreen.targetedPlayer = world.Players[0];
             world.Round.connectedPlayersAmount = playerNames.Length - 1;
             world.Local = world.Players[localIndex];
             gameNetwork.localPlayerController = world.Local;
@@ -111,13 +124,14 @@ namespace Example
             return player;
         }
 
-        /// <summary>The grabbable half of a corpse: a prop on the Props layer with its collider and scan node.</summary>
+        /// <summary>The grabbable half of a corpse: a prop on the Props layer with its (trigger) collider and scan node.</summary>
         private GameObject CorpsePrefab()
         {
             GameObject prefab = new GameObject("RagdollGrabbableObject") { layer = LayerMask.NameToLayer("Props"), tag = "PhysicsProp" };
             prefab.transform.SetParent(_prefabs.transform, false);
             prefab.AddComponent<NetworkObject>();
             BoxCollider box = prefab.AddComponent<BoxCollider>();
+            box.isTrigger = true;
             box.center = new Vector3(0f, 0.2f, 0f);
             box.size = new Vector3(0.6f, 0.4f, 1.8f);
             RagdollGrabbableObject grabbable = prefab.AddComponent<RagdollGrabbableObject>();
@@ -174,11 +188,15 @@ namespace Example
                 away = Vector3.back;
             }
 
-            Local.transform.position = foot + away.normalized * distance;
+            Vector3 stand = foot + away.normalized * distance;
+            Local.transform.position = new Vector3(stand.x, Local.transform.position.y, stand.z);
             Local.transform.rotation = Quaternion.LookRotation(-away, Vector3.up);
             Transform camera = Local.gameplayCamera.transform;
             camera.rotation = Quaternion.LookRotation(aim - camera.position, Vector3.up);
         }
+
+        public static bool IsSolid(GameObject target) =>
+            Array.Exists(target.GetComponentsInChildren<Collider>(), c => c.enabled && !c.isTrigger);
 
         private static Vector3 AimPoint(GameObject target)
         {
