@@ -31,6 +31,10 @@ namespace Example
                 ["config"] = Config,
                 ["target"] = a => Target(_world.FindPlayer(a[0])),
                 ["teleport"] = _ => _world.Teleporter.PressTeleportButtonOnLocalClient(),
+                ["mask"] = a => Mask(_world.FindPlayer(a[0])),
+                ["maskitem"] = a => MaskItem(_world.FindPlayer(a[0])),
+                ["bloom"] = a => Bloom(_world.FindPlayer(a[0])),
+                ["killenemy"] = a => KillEnemy(_world.FindPlayer(a[0])),
                 ["land"] = _ => _world.RoundManager.FinishGeneratingNewLevelClientRpc(),
                 ["leave"] = _ => Leave(),
                 ["quit"] = _ => Quit = true
@@ -68,9 +72,11 @@ namespace Example
             foreach (PlayerControllerB p in _world.Players)
             {
                 GameObject remains = _world.RemainsOf(p);
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Status] {0,-8} client={1} {2,-5} health={3,-3} pos={4} remains={5}",
+                CadaverGrowthAI growth = UnityEngine.Object.FindObjectOfType<CadaverGrowthAI>();
+                bool infected = growth != null && growth.playerInfections[Array.IndexOf(_world.Players, p)]?.backFlowers != null;
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Status] {0,-8} client={1} {2,-5} health={3,-3} pos={4} remains={5} poison={6:0.00}{7}",
                     p.playerUsername, p.playerClientId, p.isPlayerDead ? "dead" : "alive", p.health, p.transform.position,
-                    remains == null ? "none" : remains.name + "@" + remains.transform.position));
+                    remains == null ? "none" : remains.name + "@" + remains.transform.position, p.poison, infected ? " infected" : ""));
             }
         }
 
@@ -99,6 +105,45 @@ namespace Example
         {
             _world.Round.mapScreen.targetedPlayer = player;
             Console.WriteLine($"[Map] Monitoring {player.playerUsername}.");
+        }
+
+        /// <summary>mask &lt;player&gt;: a Masked appears next to the player and catches them.</summary>
+        private void Mask(PlayerControllerB player)
+        {
+            MaskedPlayerEnemy masked = EnemyAI.SpawnEnemy<MaskedPlayerEnemy>(_world.MaskedType, player.transform.position + Vector3.right);
+            masked.KillPlayerAnimationClientRpc(Array.IndexOf(_world.Players, player));
+            Console.WriteLine($"[Game] A Masked catches {player.playerUsername}.");
+        }
+
+        /// <summary>maskitem &lt;player&gt;: the player holds a haunted mask, which attaches to them.</summary>
+        private void MaskItem(PlayerControllerB player)
+        {
+            GameObject item = UnityEngine.Object.Instantiate(_world.MaskItemPrefab, player.transform.position, Quaternion.identity);
+            item.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+            HauntedMaskItem mask = item.GetComponent<HauntedMaskItem>();
+            player.GrabObject(mask);
+            mask.CreateMimicServerRpc(player.isInsideFactory, player.transform.position);
+            mask.FinishAttaching();
+            Console.WriteLine($"[Game] The haunted mask attaches to {player.playerUsername}.");
+        }
+
+        /// <summary>bloom &lt;player&gt;: a cadaver growth infects the player, who dies, and a bloom bursts from them.</summary>
+        private void Bloom(PlayerControllerB player)
+        {
+            CadaverGrowthAI growth = UnityEngine.Object.FindObjectOfType<CadaverGrowthAI>()
+                                     ?? EnemyAI.SpawnEnemy<CadaverGrowthAI>(_world.GrowthType, new Vector3(45f, 0f, 45f));
+            growth.InfectPlayer(player);
+            player.KillPlayer(Vector3.zero, false, CauseOfDeath.Suffocation);
+            growth.BurstFromPlayer(player);
+            Console.WriteLine($"[Game] A cadaver bloom bursts from {player.playerUsername}.");
+        }
+
+        /// <summary>killenemy &lt;player&gt;: the Masked or the bloom made from that player is killed.</summary>
+        private void KillEnemy(PlayerControllerB player)
+        {
+            EnemyAI enemy = _world.EnemyMadeFrom(player, false) ?? throw new ArgumentException($"No living enemy was made from {player.playerUsername}.");
+            enemy.KillEnemy();
+            Console.WriteLine($"[Game] {enemy.name} is killed.");
         }
 
         private void Grab()

@@ -17,6 +17,9 @@ namespace Example
         public RoundManager RoundManager;
         public HUDManager Hud;
         public ShipTeleporter Teleporter;
+        public EnemyType MaskedType;
+        public EnemyType GrowthType;
+        public GameObject MaskItemPrefab;
         public PlayerControllerB[] Players;
         public PlayerControllerB Local;
         private GameObject _prefabs;
@@ -51,6 +54,17 @@ namespace Example
             world.Teleporter.teleporterPosition = world.Teleporter.transform;
             // Bodies beam in 2.6 m above the ship floor, which the plug-in's tomb offset corrects.
             world.Teleporter.transform.position = new Vector3(0f, 2.6f, 3f);
+
+            world.MaskedType = world.EnemyPrefab<MaskedPlayerEnemy>("MaskedPlayerEnemy");
+            world.GrowthType = world.EnemyPrefab<CadaverGrowthAI>("CadaverGrowth");
+            world.GrowthType.enemyPrefab.GetComponent<CadaverGrowthAI>().bloomType = world.EnemyPrefab<CadaverBloomAI>("CadaverBloom");
+            world.GrowthType.enemyPrefab.GetComponent<CadaverGrowthAI>().playerInfections = new PlayerInfection[playerNames.Length];
+            world.MaskItemPrefab = world.ItemPrefab<HauntedMaskItem>("HauntedMask");
+            world.MaskItemPrefab.GetComponent<HauntedMaskItem>().mimicEnemy = world.MaskedType;
+            SelectableLevel moon = Level(0, "Moon");
+            moon.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = world.MaskedType, rarity = 10 });
+            world.Round.levels = new[] { moon, Level(3, "Company") };
+            world.Round.currentLevel = moon;
 
             world.RoundManager = NetworkedObject("RoundManager").AddComponent<RoundManager>();
             world.RoundManager.insideAINodes = new GameObject[4];
@@ -124,6 +138,51 @@ namespace Example
             return player;
         }
 
+        private static SelectableLevel Level(int id, string name)
+        {
+            SelectableLevel level = ScriptableObject.CreateInstance<SelectableLevel>();
+            level.levelID = id;
+            level.PlanetName = name;
+            level.sceneName = name;
+            return level;
+        }
+
+        /// <summary>A network prefab of an enemy standing on its capsule, on the Enemies layer.</summary>
+        private EnemyType EnemyPrefab<T>(string name) where T : EnemyAI
+        {
+            GameObject prefab = new GameObject(name) { layer = LayerMask.NameToLayer("Enemies") };
+            prefab.transform.SetParent(_prefabs.transform, false);
+            prefab.AddComponent<NetworkObject>();
+            CapsuleCollider body = prefab.AddComponent<CapsuleCollider>();
+            body.center = new Vector3(0f, 0.9f, 0f);
+            body.radius = 0.3f;
+            body.height = 1.8f;
+            T enemy = prefab.AddComponent<T>();
+            enemy.creatureAnimator = prefab.AddComponent<Animator>();
+            enemy.agent = prefab.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+            enemy.enemyType.enemyName = name;
+            enemy.enemyType.enemyPrefab = prefab;
+            Network.AddNetworkPrefab(prefab);
+            return enemy.enemyType;
+        }
+
+        /// <summary>A network prefab of a small item on the Props layer.</summary>
+        private GameObject ItemPrefab<T>(string name) where T : GrabbableObject
+        {
+            GameObject prefab = new GameObject(name) { layer = LayerMask.NameToLayer("Props"), tag = "PhysicsProp" };
+            prefab.transform.SetParent(_prefabs.transform, false);
+            prefab.AddComponent<NetworkObject>();
+            BoxCollider box = prefab.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(0.3f, 0.3f, 0.3f);
+            T item = prefab.AddComponent<T>();
+            item.itemProperties = ScriptableObject.CreateInstance<Item>();
+            item.itemProperties.itemName = name;
+            Network.AddNetworkPrefab(prefab);
+            return prefab;
+        }
+
         /// <summary>The grabbable half of a corpse: a prop on the Props layer with its (trigger) collider and scan node.</summary>
         private GameObject CorpsePrefab()
         {
@@ -161,9 +220,23 @@ namespace Example
             }
         }
 
-        /// <summary>What is left of a dead player: the corpse's grabbable half, or the dead body itself (a tomb).</summary>
+        /// <summary>
+        /// What is left of a dead player: the Masked that mimics them, the living bloom that burst from
+        /// them, the corpse's grabbable half, or the dead body itself (a tomb).
+        /// </summary>
         public GameObject RemainsOf(PlayerControllerB player)
         {
+            if (!player.isPlayerDead)
+            {
+                return null;
+            }
+
+            EnemyAI enemy = EnemyMadeFrom(player, true);
+            if (enemy != null)
+            {
+                return enemy.gameObject;
+            }
+
             if (player.deadBody == null)
             {
                 return null;
@@ -171,6 +244,28 @@ namespace Example
 
             GrabbableObject grabbable = player.deadBody.grabBodyObject;
             return grabbable != null ? grabbable.gameObject : player.deadBody.gameObject;
+        }
+
+        /// <summary>The Masked mimicking the dead player, or the bloom that burst from them, still alive unless asked.</summary>
+        public EnemyAI EnemyMadeFrom(PlayerControllerB player, bool includeDeadMasked)
+        {
+            foreach (MaskedPlayerEnemy masked in UnityEngine.Object.FindObjectsOfType<MaskedPlayerEnemy>())
+            {
+                if (masked.mimickingPlayer == player && player.isPlayerDead && (includeDeadMasked || !masked.isEnemyDead))
+                {
+                    return masked;
+                }
+            }
+
+            foreach (CadaverBloomAI bloom in UnityEngine.Object.FindObjectsOfType<CadaverBloomAI>())
+            {
+                if (bloom.burstPlayer == player && !bloom.isEnemyDead)
+                {
+                    return bloom;
+                }
+            }
+
+            return null;
         }
 
         /// <summary>

@@ -164,6 +164,12 @@ namespace GameNetcodeStuff
                 return;
             }
 
+            GrabObject(prop);
+        }
+
+        /// <summary>The object goes into the player's hand.</summary>
+        public void GrabObject(GrabbableObject prop)
+        {
             currentlyHeldObjectServer = prop;
             ItemSlots[currentItemSlot] = prop;
             isHoldingObject = true;
@@ -252,10 +258,7 @@ namespace GameNetcodeStuff
 
             if (spawnBody)
             {
-                GameObject prefab = StartOfRound.Instance.ragdollGrabbableObjectPrefab;
-                GameObject body = Instantiate(prefab, transform.position + positionOffset, Quaternion.identity);
-                body.GetComponent<RagdollGrabbableObject>().bodyID = (int)playerClientId;
-                body.GetComponent<NetworkObject>().Spawn();
+                SpawnCorpseGrabbable(transform.position + positionOffset);
             }
 
             KillPlayerClientRpc((int)playerClientId, spawnBody, bodyVelocity, (int)causeOfDeath, deathAnimation, positionOffset);
@@ -291,6 +294,21 @@ namespace GameNetcodeStuff
             {
                 SpawnDeadBody(playerId, bodyVelocity, causeOfDeath, this, deathAnimation, null, positionOffset);
             }
+        }
+
+        /// <summary>On the server: the grabbable half of this player's corpse, as a network object.</summary>
+        private void SpawnCorpseGrabbable(Vector3 position)
+        {
+            GameObject body = Instantiate(StartOfRound.Instance.ragdollGrabbableObjectPrefab, position, Quaternion.identity);
+            body.GetComponent<RagdollGrabbableObject>().bodyID = (int)playerClientId;
+            body.GetComponent<NetworkObject>().Spawn();
+        }
+
+        /// <summary>On the server: a corpse of this dead player at the position (what a killed bloom leaves).</summary>
+        public void SpawnBodyAt(Vector3 position)
+        {
+            SpawnCorpseGrabbable(position);
+            SpawnDeadBody((int)playerClientId, Vector3.zero, (int)causeOfDeath, this, 0, null, position - transform.position);
         }
 
         /// <summary>Makes the player's corpse and links it with the grabbable object the server spawned for it.</summary>
