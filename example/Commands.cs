@@ -35,7 +35,9 @@ namespace Example
                 ["maskitem"] = a => MaskItem(_world.FindPlayer(a[0])),
                 ["bloom"] = a => Bloom(_world.FindPlayer(a[0])),
                 ["killenemy"] = a => KillEnemy(_world.FindPlayer(a[0])),
-                ["land"] = _ => _world.RoundManager.FinishGeneratingNewLevelClientRpc(),
+                ["terminal"] = a => Type(string.Join(' ', a)),
+                ["credits"] = a => _world.Terminal.SyncGroupCreditsClientRpc(int.Parse(a[0], CultureInfo.InvariantCulture), 0),
+                ["land"] = Land,
                 ["leave"] = _ => Leave(),
                 ["quit"] = _ => Quit = true
             };
@@ -69,6 +71,7 @@ namespace Example
 
         private void Status()
         {
+            Console.WriteLine($"[Status] credits={_world.Terminal.groupCredits}");
             foreach (PlayerControllerB p in _world.Players)
             {
                 GameObject remains = _world.RemainsOf(p);
@@ -159,6 +162,27 @@ namespace Example
         {
             _world.Local.DiscardHeldObject();
             Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Game] {0} dropped what they held; carry weight {1:0.00}.", _world.Local.playerUsername, _world.Local.carryWeight));
+        }
+
+        /// <summary>terminal &lt;text&gt;: the local player types the line at the ship's terminal and submits it.</summary>
+        private void Type(string text)
+        {
+            Terminal terminal = _world.Terminal;
+            terminal.terminalInUse = true;
+            terminal.screenText.text += "\n\n> " + text;
+            terminal.textAdded = text.Length;
+            terminal.OnSubmit();
+        }
+
+        /// <summary>land [level]: the ship lands on the level (the first one by default), which is generated.</summary>
+        private void Land(string[] args)
+        {
+            _world.Round.currentLevel = args.Length == 0
+                ? _world.Round.levels[0]
+                : Array.Find(_world.Round.levels, l => string.Equals(l.PlanetName, args[0], StringComparison.OrdinalIgnoreCase))
+                  ?? throw new ArgumentException($"No level named '{args[0]}'.");
+            _world.RoundManager.FinishGeneratingNewLevelClientRpc();
+            Console.WriteLine($"[Game] The ship landed on {_world.Round.currentLevel.PlanetName}.");
         }
 
         /// <summary>config &lt;section&gt; &lt;key&gt; &lt;value&gt;: a live change of the plug-in's setting, as a config menu makes it.</summary>

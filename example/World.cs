@@ -17,6 +17,7 @@ namespace Example
         public RoundManager RoundManager;
         public HUDManager Hud;
         public ShipTeleporter Teleporter;
+        public Terminal Terminal;
         public EnemyType MaskedType;
         public EnemyType GrowthType;
         public GameObject MaskItemPrefab;
@@ -48,6 +49,15 @@ namespace Example
             bounds.center = new Vector3(0f, 2f, 0f);
             bounds.size = new Vector3(12f, 4f, 12f);
             world.Round.shipBounds = bounds;
+
+            world.Terminal = NetworkedObject("Terminal").AddComponent<Terminal>();
+            world.Terminal.screenText = new GameObject("TerminalScreen").AddComponent<TextMeshProUGUI>();
+            world.Terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
+            world.Terminal.terminalNodes.invalidCommandNode = Node("There is no such command.\n\n");
+            TerminalKeyword other = ScriptableObject.CreateInstance<TerminalKeyword>();
+            other.word = "other";
+            other.specialKeywordResult = Node("Other commands:\n\n>SCAN\nTo scan for the number of items left on the current planet.\n\n");
+            world.Terminal.terminalNodes.allKeywords = new[] { other };
 
             world.Round.mapScreen = NetworkedObject("MapScreen").AddComponent<ManualCameraRenderer>();
             world.Teleporter = NetworkedObject("Teleporter").AddComponent<ShipTeleporter>();
@@ -136,6 +146,14 @@ namespace Example
             radarDot.transform.SetParent(go.transform, false);
             player.mapRadarDotAnimator = radarDot.AddComponent<Animator>();
             return player;
+        }
+
+        private static TerminalNode Node(string text)
+        {
+            TerminalNode node = ScriptableObject.CreateInstance<TerminalNode>();
+            node.displayText = text;
+            node.clearPreviousText = true;
+            return node;
         }
 
         private static SelectableLevel Level(int id, string name)

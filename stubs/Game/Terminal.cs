@@ -1,5 +1,8 @@
-// Stand-in for the ship's terminal: typed text on its screen, keyword nodes, credits, and the parser
-// that the plug-in's prefix may answer first.
+// Stand-in for the ship's terminal: the typed text on its screen, the keywords and their nodes, the
+// parser that the plug-in's prefix may answer first, the screen (printed, since that is what the
+// player reads) and the crew's credits.
+using System;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using Unity.Netcode;
@@ -31,6 +34,7 @@ public class TerminalKeyword : ScriptableObject
 public class TerminalNodesList : ScriptableObject
 {
     public TerminalKeyword[] allKeywords = new TerminalKeyword[0];
+    public TerminalNode invalidCommandNode;
 }
 
 public class Terminal : NetworkBehaviour
@@ -48,15 +52,31 @@ public class Terminal : NetworkBehaviour
     {
     }
 
+    /// <summary>The player submits what they typed: the parsed node is loaded onto the screen.</summary>
+    public void OnSubmit()
+    {
+        LoadNewNode(ParsePlayerSentence() ?? terminalNodes.invalidCommandNode);
+        textAdded = 0;
+    }
+
+    /// <summary>Answers the first typed word with the node of the keyword spelled that way.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public TerminalNode ParsePlayerSentence()
     {
-        return null;
+        string text = screenText.text;
+        string typed = text.Substring(text.Length - Mathf.Clamp(textAdded, 0, text.Length)).Trim();
+        string word = typed.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
+        return terminalNodes.allKeywords.FirstOrDefault(k => string.Equals(k.word, word, StringComparison.OrdinalIgnoreCase))?.specialKeywordResult;
     }
 
     public void LoadNewNode(TerminalNode node)
     {
         currentNode = node;
+        screenText.text = node.clearPreviousText ? node.displayText : screenText.text + "\n" + node.displayText;
+        foreach (string line in node.displayText.TrimEnd('\n').Split('\n'))
+        {
+            Console.WriteLine("[Terminal] " + line);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
