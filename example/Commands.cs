@@ -37,6 +37,7 @@ namespace Example
                 ["killenemy"] = a => KillEnemy(_world.FindPlayer(a[0])),
                 ["terminal"] = a => Type(string.Join(' ', a)),
                 ["credits"] = a => _world.Terminal.SyncGroupCreditsClientRpc(int.Parse(a[0], CultureInfo.InvariantCulture), 0),
+                ["scrap"] = Scrap,
                 ["land"] = Land,
                 ["leave"] = _ => Leave(),
                 ["quit"] = _ => Quit = true
@@ -172,6 +173,25 @@ namespace Example
             terminal.screenText.text += "\n\n> " + text;
             terminal.textAdded = text.Length;
             terminal.OnSubmit();
+        }
+
+        /// <summary>
+        /// scrap &lt;value&gt; [tool|old]: an item of that value is brought into the ship and collected; "tool"
+        /// makes it an item that is not scrap, "old" one carried over from an earlier round.
+        /// </summary>
+        private void Scrap(string[] args)
+        {
+            GameObject instance = UnityEngine.Object.Instantiate(_world.ScrapPrefab, _world.Round.middleOfShipNode.position, Quaternion.identity);
+            GrabbableObject item = instance.GetComponent<GrabbableObject>();
+            string kind = args.Length > 1 ? args[1].ToLowerInvariant() : "scrap";
+            item.itemProperties = ScriptableObject.CreateInstance<Item>();
+            item.itemProperties.itemName = kind == "tool" ? "Tool" : "Scrap";
+            item.itemProperties.isScrap = kind != "tool";
+            item.scrapValue = int.Parse(args[0], CultureInfo.InvariantCulture);
+            item.scrapPersistedThroughRounds = kind == "old";
+            instance.GetComponent<Unity.Netcode.NetworkObject>().Spawn();
+            _world.RoundManager.CollectNewScrapForThisRound(item);
+            Console.WriteLine($"[Game] {item.itemProperties.itemName} worth {item.scrapValue} was brought into the ship.");
         }
 
         /// <summary>land [level]: the ship lands on the level (the first one by default), which is generated.</summary>

@@ -21,6 +21,7 @@ namespace Example
         public EnemyType MaskedType;
         public EnemyType GrowthType;
         public GameObject MaskItemPrefab;
+        public GameObject ScrapPrefab;
         public PlayerControllerB[] Players;
         public PlayerControllerB Local;
         private GameObject _prefabs;
@@ -71,6 +72,7 @@ namespace Example
             world.GrowthType.enemyPrefab.GetComponent<CadaverGrowthAI>().playerInfections = new PlayerInfection[playerNames.Length];
             world.MaskItemPrefab = world.ItemPrefab<HauntedMaskItem>("HauntedMask");
             world.MaskItemPrefab.GetComponent<HauntedMaskItem>().mimicEnemy = world.MaskedType;
+            world.ScrapPrefab = world.ItemPrefab<GrabbableObject>("Scrap");
             SelectableLevel moon = Level(0, "Moon");
             moon.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = world.MaskedType, rarity = 10 });
             world.Round.levels = new[] { moon, Level(3, "Company") };
