@@ -12,6 +12,12 @@ namespace Example
 {
     internal sealed class Commands
     {
+        /// <summary>The game's events: only the host makes them; clients see them through the network.</summary>
+        private static readonly HashSet<string> HostOnly = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        {
+            "kill", "damage", "target", "teleport", "mask", "maskitem", "bloom", "killenemy", "credits", "scrap", "land", "leave"
+        };
+
         private readonly World _world;
         private readonly Dictionary<string, Action<string[]>> _table;
 
@@ -40,6 +46,9 @@ namespace Example
                 ["scrap"] = Scrap,
                 ["land"] = Land,
                 ["leave"] = _ => Leave(),
+                ["api"] = a => ApiInfo(_world.FindPlayer(a[0])),
+                ["api-revive"] = a => Console.WriteLine($"[API] TryRevive({a[0]}) = {UltimateRevive.ReviveAPI.TryRevive(_world.FindPlayer(a[0]))}"),
+                ["disconnect"] = _ => _world.Network.Shutdown(),
                 ["quit"] = _ => Quit = true
             };
         }
@@ -57,6 +66,12 @@ namespace Example
             if (!_table.TryGetValue(words[0], out Action<string[]> command))
             {
                 Console.WriteLine($"Unknown command '{words[0]}'. Commands: {string.Join(", ", _table.Keys)}");
+                return;
+            }
+
+            if (HostOnly.Contains(words[0]) && !_world.Network.IsServer)
+            {
+                Console.WriteLine($"Only the host makes '{words[0]}' happen.");
                 return;
             }
 
@@ -146,7 +161,7 @@ namespace Example
         private void KillEnemy(PlayerControllerB player)
         {
             EnemyAI enemy = _world.EnemyMadeFrom(player, false) ?? throw new ArgumentException($"No living enemy was made from {player.playerUsername}.");
-            enemy.KillEnemy();
+            enemy.KillEnemyClientRpc(false);
             Console.WriteLine($"[Game] {enemy.name} is killed.");
         }
 
@@ -205,6 +220,21 @@ namespace Example
             Console.WriteLine($"[Game] The ship landed on {_world.Round.currentLevel.PlanetName}.");
         }
 
+        /// <summary>api &lt;player&gt;: what ReviveAPI tells another mod about that player.</summary>
+        private static void ApiInfo(PlayerControllerB player)
+        {
+            if (!UltimateRevive.ReviveAPI.TryGetDeadPlayerInfo(player, out UltimateRevive.DeadPlayerReviveInfo info))
+            {
+                Console.WriteLine($"[API] {player.playerUsername}: not a tracked dead player.");
+                return;
+            }
+
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture,
+                "[API] {0}: type={1} name={2} pos={3} canRevive={4} reason='{5}' held={6} teleported={7} secondsLeft={8:0} holdTime={9} revivesLeft={10}",
+                player.playerUsername, info.DeathType, info.BodyNameOrHeaderText, info.Position, info.CanRevive, info.BlockedReason,
+                info.IsBodyHeld, info.HasBeenTeleported, info.SecondsLeft, info.ReviveHoldTime, info.RemainingRevives));
+        }
+
         /// <summary>config &lt;section&gt; &lt;key&gt; &lt;value&gt;: a live change of the plug-in's setting, as a config menu makes it.</summary>
         private void Config(string[] args)
         {
@@ -217,7 +247,7 @@ namespace Example
         private void Leave()
         {
             _world.Round.EndOfGameClientRpc(0, 0, _world.Players.Length, 0);
-            _world.Round.ReviveDeadPlayers();
+            _world.Round.ReviveDeadPlayersClientRpc();
         }
     }
 }

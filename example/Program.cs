@@ -63,7 +63,11 @@ namespace Example
             Chainloader.Start();
 
             World world = World.Build(options.Players, 0);
-            world.StartNetwork(options);
+            if (!world.StartNetwork(options))
+            {
+                return 1;
+            }
+
             Commands commands = new Commands(world);
 
             BlockingCollection<string> lines = new BlockingCollection<string>();
@@ -79,7 +83,7 @@ namespace Example
             }) { IsBackground = true };
             reader.Start();
 
-            Console.WriteLine("Ready. Type a command (status, quit).");
+            Console.WriteLine("Ready. Type a command (status, quit, ...).");
             while (!commands.Quit && !lines.IsCompleted)
             {
                 Engine.Tick();

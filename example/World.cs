@@ -126,6 +126,7 @@ namespace Example
         private static PlayerControllerB Player(int index, string name, Vector3 position)
         {
             GameObject go = NetworkedObject("Player" + index);
+            go.AddComponent<NetworkTransform>();
             go.layer = LayerMask.NameToLayer("Player");
             go.transform.position = position;
             PlayerControllerB player = go.AddComponent<PlayerControllerB>();
@@ -224,9 +225,27 @@ namespace Example
             return prefab;
         }
 
-        public void StartNetwork(Options options)
+        /// <summary>Hosts, or joins the host as a client, whose local player is the one with its client id.</summary>
+        public bool StartNetwork(Options options)
         {
-            Network.StartHost();
+            Network.Port = options.Port;
+            if (!options.Client)
+            {
+                bool hosting = Network.StartHost();
+                Console.WriteLine(hosting ? $"Hosting on port {options.Port}." : "Could not host.");
+                return hosting;
+            }
+
+            if (!Network.StartClient())
+            {
+                Console.WriteLine("Could not join the host.");
+                return false;
+            }
+
+            Local = Players[(int)Network.LocalClientId];
+            GameNetworkManager.Instance.localPlayerController = Local;
+            Console.WriteLine($"Joined as client {Network.LocalClientId}; you are {Local.playerUsername}.");
+            return true;
         }
 
         /// <summary>Prints the local player's cursor tip whenever it changes.</summary>

@@ -49,9 +49,28 @@ namespace UltimateRevive.Tests
         {
             string root = Path.Combine(Path.GetTempPath(), "ur-test-" + Guid.NewGuid().ToString("N"));
             WriteConfig(root, config);
-            Game game = new Game(root, true, args);
+            Game game = new Game(root, true, args.Contains("--port") ? args : $"{args} --port {FreePort()}");
             game.WaitFor("[Network] Custom messaging handlers registered.");
             return game;
+        }
+
+        /// <summary>A host and a client joined to it, on a free loopback port.</summary>
+        public static (Game Host, Game Client) StartPair(string[] hostConfig, string[] clientConfig)
+        {
+            int port = FreePort();
+            Game host = Start($"--port {port}", hostConfig);
+            Game client = Start($"--client --port {port}", clientConfig);
+            client.WaitFor("[Network] Received host configuration.");
+            return (host, client);
+        }
+
+        private static int FreePort()
+        {
+            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         private static void WriteConfig(string root, string[] config)
@@ -157,6 +176,22 @@ namespace UltimateRevive.Tests
         {
             Send("status");
             return WaitFor($"[Status] {player} ");
+        }
+
+        /// <summary>Asks for the status until the player's line holds the text (what this peer has heard so far).</summary>
+        public string WaitForStatus(string player, string text, double seconds = 10)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (true)
+            {
+                string line = Status(player);
+                if (line.Contains(text) || DateTime.UtcNow > deadline)
+                {
+                    return line;
+                }
+
+                Thread.Sleep(200);
+            }
         }
 
         /// <summary>Lines printed since the last Send, after a short settle.</summary>

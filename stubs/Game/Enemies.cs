@@ -35,6 +35,12 @@ public class EnemyAI : NetworkBehaviour
         }
     }
 
+    public void KillEnemyClientRpc(bool destroy)
+    {
+        SendClientRpc(nameof(KillEnemyClientRpc), destroy);
+        KillEnemy(destroy);
+    }
+
     public void SetEnemyOutside(bool outside = false) => isOutside = outside;
 
     /// <summary>On the server: a new enemy of this type at the position.</summary>
@@ -226,7 +232,7 @@ public class CadaverGrowthAI : EnemyAI
             bloomEnemies[slot] = bloom;
         }
 
-        bloom.BurstForth(player);
+        bloom.BurstForthClientRpc((int)player.playerClientId);
         return bloom;
     }
 }
@@ -235,6 +241,12 @@ public class CadaverBloomAI : EnemyAI
 {
     public bool hasBurst;
     public PlayerControllerB burstPlayer;
+
+    public void BurstForthClientRpc(int playerId)
+    {
+        SendClientRpc(nameof(BurstForthClientRpc), playerId);
+        BurstForth(StartOfRound.Instance.allPlayerScripts[playerId]);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BurstForth(PlayerControllerB player)
@@ -253,7 +265,7 @@ public class CadaverBloomAI : EnemyAI
     public override void KillEnemy(bool destroy = false)
     {
         base.KillEnemy(destroy);
-        if (IsServer && burstPlayer != null && burstPlayer.isPlayerDead && burstPlayer.deadBody == null)
+        if (burstPlayer != null && burstPlayer.isPlayerDead && burstPlayer.deadBody == null)
         {
             burstPlayer.SpawnBodyAt(transform.position);
         }

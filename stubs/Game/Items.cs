@@ -129,6 +129,13 @@ public class RagdollGrabbableObject : GrabbableObject
     {
         SendClientRpc(nameof(SendClientsBodyIdRpc), setBodyId);
         bodyID = setBodyId;
+        DeadBodyInfo corpse = setBodyId >= 0 && setBodyId < StartOfRound.Instance.allPlayerScripts.Length
+            ? StartOfRound.Instance.allPlayerScripts[setBodyId].deadBody
+            : null;
+        if (ragdoll == null && corpse != null && corpse.grabBodyObject == null)
+        {
+            LinkRagdoll(corpse);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -304,10 +304,14 @@ namespace GameNetcodeStuff
             body.GetComponent<NetworkObject>().Spawn();
         }
 
-        /// <summary>On the server: a corpse of this dead player at the position (what a killed bloom leaves).</summary>
+        /// <summary>A corpse of this dead player at the position (what a killed bloom leaves); the server spawns its grabbable half.</summary>
         public void SpawnBodyAt(Vector3 position)
         {
-            SpawnCorpseGrabbable(position);
+            if (IsServer)
+            {
+                SpawnCorpseGrabbable(position);
+            }
+
             SpawnDeadBody((int)playerClientId, Vector3.zero, (int)causeOfDeath, this, 0, null, position - transform.position);
         }
 

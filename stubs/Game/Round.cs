@@ -39,6 +39,13 @@ public class StartOfRound : NetworkBehaviour
     private void Awake()
     {
         Instance = this;
+        NetworkManager.Singleton.OnClientConnectedCallback += clientId =>
+        {
+            if (IsServer && clientId != NetworkManager.ServerClientId)
+            {
+                OnClientConnect(clientId);
+            }
+        };
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -108,6 +115,12 @@ public class StartOfRound : NetworkBehaviour
         }
 
         allPlayersDead = false;
+    }
+
+    public void ReviveDeadPlayersClientRpc()
+    {
+        SendClientRpc(nameof(ReviveDeadPlayersClientRpc));
+        ReviveDeadPlayers();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -185,9 +198,17 @@ public class GameNetworkManager : MonoBehaviour
 
     public PlayerControllerB localPlayerController;
 
+    /// <summary>Leaving the session (or losing the host) reaches the round's disconnect handling.</summary>
     private void Awake()
     {
         Instance = this;
+        NetworkManager.Singleton.OnClientDisconnectCallback += clientId =>
+        {
+            if (clientId == NetworkManager.Singleton.LocalClientId && StartOfRound.Instance != null)
+            {
+                StartOfRound.Instance.OnLocalDisconnect();
+            }
+        };
     }
 }
 
