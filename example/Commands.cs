@@ -15,7 +15,7 @@ namespace Example
         /// <summary>The game's events: only the host makes them; clients see them through the network.</summary>
         private static readonly HashSet<string> HostOnly = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "kill", "damage", "target", "teleport", "mask", "maskitem", "bloom", "killenemy", "credits", "scrap", "land", "leave"
+            "kill", "damage", "target", "teleport", "mask", "maskitem", "bloom", "killenemy", "credits", "scrap", "land", "leave", "bot", "botrevive"
         };
 
         private readonly World _world;
@@ -46,6 +46,8 @@ namespace Example
                 ["scrap"] = Scrap,
                 ["land"] = Land,
                 ["leave"] = _ => Leave(),
+                ["bot"] = a => Bots(() => Bot(_world.FindPlayer(a[0]))),
+                ["botrevive"] = a => Bots(() => BotRevive(_world.FindPlayer(a[0]), _world.FindPlayer(a[1]))),
                 ["api"] = a => ApiInfo(_world.FindPlayer(a[0])),
                 ["api-revive"] = a => Console.WriteLine($"[API] TryRevive({a[0]}) = {UltimateRevive.ReviveAPI.TryRevive(_world.FindPlayer(a[0]))}"),
                 ["disconnect"] = _ => _world.Network.Shutdown(),
@@ -218,6 +220,34 @@ namespace Example
                   ?? throw new ArgumentException($"No level named '{args[0]}'.");
             _world.RoundManager.FinishGeneratingNewLevelClientRpc();
             Console.WriteLine($"[Game] The ship landed on {_world.Round.currentLevel.PlanetName}.");
+        }
+
+        /// <summary>The LethalBots commands need the add-on loaded by the chainloader.</summary>
+        private static void Bots(Action command)
+        {
+            if (!Chainloader.PluginInfos.ContainsKey("T-Rizzle.LethalBots"))
+            {
+                Console.WriteLine("LethalBots is not installed (start with --with lethalbots).");
+                return;
+            }
+
+            command();
+        }
+
+        /// <summary>bot &lt;player&gt;: that player is a LethalBots bot.</summary>
+        private static void Bot(PlayerControllerB player)
+        {
+            LethalBots.Managers.LethalBotManager.Instance.MakeBot(player);
+            Console.WriteLine($"[Game] {player.playerUsername} is a bot.");
+        }
+
+        /// <summary>botrevive &lt;bot&gt; &lt;target&gt;: the bot sets out to revive the target.</summary>
+        private static void BotRevive(PlayerControllerB bot, PlayerControllerB target)
+        {
+            LethalBots.AI.LethalBotAI ai = bot.GetComponent<LethalBots.AI.LethalBotAI>() ?? throw new ArgumentException($"{bot.playerUsername} is not a bot.");
+            Console.WriteLine(ai.OrderRevive(target)
+                ? $"[Game] {bot.playerUsername} sets out to revive {target.playerUsername}."
+                : $"[Game] {bot.playerUsername} finds no way to revive {target.playerUsername}.");
         }
 
         /// <summary>api &lt;player&gt;: what ReviveAPI tells another mod about that player.</summary>

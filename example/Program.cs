@@ -106,6 +106,21 @@ namespace Example
             Console.WriteLine($"Game root: {Paths.GameRootPath}");
             Install("modmaker-UltimateRevive", "UltimateRevive.dll", "sm_tombstone_3_dark_rip.bundle");
             Install("rune580-LethalCompanyInputUtils", "LethalCompanyInputUtils.dll");
+            InstallAddOn(options, "lethalbots", "T-Rizzle-LethalBots", "LethalBots.dll");
+            InstallAddOn(options, "mirage", "qwbarch-Mirage", "Mirage.dll");
+        }
+
+        /// <summary>An optional add-on is in BepInEx/plugins only when asked for.</summary>
+        private static void InstallAddOn(Options options, string addOn, string folder, string file)
+        {
+            if (Array.IndexOf(options.AddOns, addOn) >= 0)
+            {
+                Install(folder, file);
+            }
+            else if (Directory.Exists(Path.Combine(Paths.PluginPath, folder)))
+            {
+                Directory.Delete(Path.Combine(Paths.PluginPath, folder), true);
+            }
         }
 
         private static void Install(string folder, params string[] files)
