@@ -96,6 +96,7 @@ namespace Example
                 Thread.Sleep(FrameMilliseconds);
             }
 
+            Application.Quit();
             return 0;
         }
 

@@ -21,6 +21,8 @@ namespace UltimateRevive.Tests
             Assert.DoesNotContain("NOT active", output);
             Assert.DoesNotContain("target missing", output);
             Assert.DoesNotContain("Could not locate", output);
+            Assert.DoesNotContain("[Error", output);
+            Assert.EndsWith("[Network] Custom messaging handlers unregistered.", output);
 
             string[] config = File.ReadAllLines(game.ConfigPath);
             Assert.Equal(43, config.Count(l => l.Contains(" = ")));

@@ -14,8 +14,6 @@ namespace BepInEx.Bootstrap
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
 
-        public static GameObject ManagerObject { get; private set; }
-
         public static void Start()
         {
             List<PluginInfo> found = new List<PluginInfo>();
@@ -38,7 +36,7 @@ namespace BepInEx.Bootstrap
                 }
             }
 
-            ManagerObject = new GameObject("BepInEx_Manager");
+            GameObject manager = new GameObject("BepInEx_Manager");
             HashSet<string> known = new HashSet<string>(found.Select(p => p.Metadata.GUID));
             List<PluginInfo> pending = found.OrderBy(p => p.Metadata.GUID, StringComparer.Ordinal).ToList();
             while (pending.Count > 0)
@@ -57,7 +55,7 @@ namespace BepInEx.Bootstrap
 
                 Console.WriteLine($"[Info   :   BepInEx] Loading [{next.Metadata.Name} {next.Metadata.Version}]");
                 PluginInfos[next.Metadata.GUID] = next;
-                next.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(next.Type);
+                next.Instance = (BaseUnityPlugin)manager.AddComponent(next.Type);
             }
 
             Console.WriteLine("[Message:   BepInEx] Chainloader startup complete");

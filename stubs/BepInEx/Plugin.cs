@@ -89,9 +89,7 @@ namespace BepInEx.Logging
     {
         Error,
         Warning,
-        Message,
-        Info,
-        Debug
+        Info
     }
 
     /// <summary>Writes "[Level  :Source] message" lines to the console.</summary>
@@ -107,9 +105,7 @@ namespace BepInEx.Logging
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Unity player loop: the scene registry, the frame loop (Awake, OnEnable, Start,
-// Update, coroutines, OnDisable, OnDestroy sent by name), real-time Time, and Destroy at the end of
-// the frame. The host program calls Engine.Tick() once a frame.
+// Update, coroutines, OnDisable, OnDestroy sent by name), real-time Time, Destroy at the end of the
+// frame, and quitting (OnApplicationQuit, then everything is destroyed). The host program calls
+// Engine.Tick() once a frame and Application.Quit() at the end.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -163,6 +164,28 @@ namespace UnityEngine
             PendingDestroy.Add(obj);
         }
 
+        /// <summary>Quitting: OnApplicationQuit to every script that woke, then every object is destroyed.</summary>
+        internal static void Quit()
+        {
+            foreach (Component c in Scene.ToArray().SelectMany(go => go.components).ToArray())
+            {
+                if (c is MonoBehaviour && Awoken.Contains(c))
+                {
+                    Send(c, "OnApplicationQuit");
+                }
+            }
+
+            foreach (GameObject go in Scene.ToArray())
+            {
+                if (go.transform.parent == null)
+                {
+                    ScheduleDestroy(go);
+                }
+            }
+
+            FlushDestroyed();
+        }
+
         private static void FlushDestroyed()
         {
             while (PendingDestroy.Count > 0)
@@ -291,14 +314,17 @@ namespace UnityEngine
         }
     }
 
+    public static class Application
+    {
+        public static void Quit() => Engine.Quit();
+    }
+
     public static class Time
     {
         private static double _now;
         private static double _previous;
 
         public static float time => (float)_now;
-        public static double timeAsDouble => _now;
-        public static float unscaledTime => (float)_now;
         public static double unscaledTimeAsDouble => _now;
         public static float realtimeSinceStartup => (float)Engine.Clock.Elapsed.TotalSeconds;
         public static float deltaTime => (float)(_now - _previous);
@@ -314,8 +340,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Error] " + message);
         public static void LogException(Exception e) => Console.WriteLine("[Error] " + e);
     }

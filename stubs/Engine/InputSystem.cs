@@ -69,16 +69,6 @@ namespace UnityEngine.InputSystem
             }
         }
 
-        public void Disable()
-        {
-            if (enabled)
-            {
-                enabled = false;
-                _pressed = false;
-                InputSystem.RaiseChange(this, InputActionChange.ActionDisabled);
-            }
-        }
-
         public bool IsPressed() => enabled && _pressed;
 
         internal bool IsBoundTo(string path) => _bindings.Any(b => string.Equals(b.path, path, StringComparison.OrdinalIgnoreCase));

@@ -25,7 +25,6 @@ namespace UnityEngine
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
         public static Vector3 right => new Vector3(1f, 0f, 0f);
-        public static Vector3 left => new Vector3(-1f, 0f, 0f);
 
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => MathF.Sqrt(sqrMagnitude);
@@ -229,8 +228,6 @@ namespace UnityEngine
             this.a = a;
         }
 
-        public static Color white => new Color(1f, 1f, 1f, 1f);
-
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
@@ -274,8 +271,6 @@ namespace UnityEngine
             get => _direction;
             set => _direction = value.normalized;
         }
-
-        public Vector3 GetPoint(float distance) => origin + _direction * distance;
     }
 
     public static class Mathf
@@ -291,7 +286,6 @@ namespace UnityEngine
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
-        public static int RoundToInt(float f) => (int)MathF.Round(f);
         public static bool Approximately(float a, float b) =>
             MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
     }
@@ -303,8 +297,5 @@ namespace UnityEngine
         /// <summary>Integer range with an exclusive maximum, as in Unity.</summary>
         public static int Range(int minInclusive, int maxExclusive) =>
             minInclusive >= maxExclusive ? minInclusive : (int)(minInclusive + (long)(Source.NextDouble() * ((long)maxExclusive - minInclusive)));
-
-        public static float Range(float minInclusive, float maxInclusive) =>
-            minInclusive + (float)Source.NextDouble() * (maxInclusive - minInclusive);
     }
 }

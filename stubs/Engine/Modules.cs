@@ -1,9 +1,6 @@
 // Stand-in for the smaller Unity modules the code touches: UnityEngine.AI (a flat, walkable world:
 // NavMesh.SamplePosition answers the given point), UnityEngine.UI.Image, UnityEngine.Events.UnityEvent
 // and TMPro's text components. All are plain holders.
-using System;
-using System.Collections.Generic;
-
 namespace UnityEngine.AI
 {
     public struct NavMeshHit
@@ -45,17 +42,6 @@ namespace UnityEngine.Events
 {
     public class UnityEvent<T0>
     {
-        private readonly List<Action<T0>> _listeners = new List<Action<T0>>();
-
-        public void AddListener(Action<T0> call) => _listeners.Add(call);
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (Action<T0> listener in _listeners.ToArray())
-            {
-                listener(arg0);
-            }
-        }
     }
 }
 

@@ -73,9 +73,10 @@ namespace UnityEngine
         public bool playOnAwake = true;
         public float spatialBlend;
         public float volume = 1f;
-        public bool isPlaying { get; private set; }
 
-        public void Stop() => isPlaying = false;
+        public void Stop()
+        {
+        }
     }
 
     public sealed class AudioLowPassFilter : Behaviour
@@ -146,21 +147,14 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Holds the parameters set on it. Every state lasts one second: normalizedTime counts from the last
-    /// parameter change, so a death state set by a trigger finishes a second later.
+    /// Every state lasts one second: normalizedTime counts from the last parameter change, so a death
+    /// state set by a trigger finishes a second later.
     /// </summary>
     public sealed class Animator : Behaviour
     {
-        private readonly Dictionary<string, bool> _bools = new Dictionary<string, bool>();
         private float _stateStartedAt;
 
-        public void SetBool(string parameter, bool value)
-        {
-            _bools[parameter] = value;
-            _stateStartedAt = Time.time;
-        }
-
-        public bool GetBool(string parameter) => _bools.TryGetValue(parameter, out bool value) && value;
+        public void SetBool(string parameter, bool value) => _stateStartedAt = Time.time;
 
         public void SetTrigger(string parameter) => _stateStartedAt = Time.time;
 

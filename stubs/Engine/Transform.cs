@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Transform: parent and children, Find, local and world position, rotation
 // and scale, and the direction vectors.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class Transform : Component, IEnumerable
+    public sealed class Transform : Component
     {
         private Transform _parent;
         private readonly List<Transform> _children = new List<Transform>();
@@ -23,7 +22,6 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
-        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
         internal IReadOnlyList<Transform> Children => _children;
 
@@ -123,7 +121,5 @@ namespace UnityEngine
             Vector3 unrotated = Quaternion.Inverse(localRotation) * (inParent - localPosition);
             return new Vector3(unrotated.x / localScale.x, unrotated.y / localScale.y, unrotated.z / localScale.z);
         }
-
-        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
     }
 }

@@ -24,8 +24,6 @@ namespace Unity.Netcode
 
     public interface IReaderWriter
     {
-        bool IsReader { get; }
-        bool IsWriter { get; }
         void SerializeValue<T>(ref T value) where T : unmanaged;
     }
 
@@ -37,9 +35,6 @@ namespace Unity.Netcode
         {
             _implementation = implementation;
         }
-
-        public bool IsReader => _implementation.IsReader;
-        public bool IsWriter => _implementation.IsWriter;
 
         public void SerializeValue<T>(ref T value) where T : unmanaged => _implementation.SerializeValue(ref value);
     }
@@ -53,8 +48,6 @@ namespace Unity.Netcode
             _writer = writer;
         }
 
-        public bool IsReader => false;
-        public bool IsWriter => true;
         public void SerializeValue<T>(ref T value) where T : unmanaged => _writer.WriteValueSafe(value);
     }
 
@@ -67,8 +60,6 @@ namespace Unity.Netcode
             _reader = reader;
         }
 
-        public bool IsReader => true;
-        public bool IsWriter => false;
         public void SerializeValue<T>(ref T value) where T : unmanaged => _reader.ReadValueSafe(out value);
     }
 
@@ -82,7 +73,6 @@ namespace Unity.Netcode
         }
 
         public int Length { get; private set; }
-        public int Capacity => _buffer.Length;
 
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {

@@ -89,6 +89,8 @@ namespace Unity.Netcode
             Engine.BeforeUpdate += DispatchInbox;
         }
 
+        private void OnApplicationQuit() => Shutdown();
+
         private void OnDestroy()
         {
             Engine.BeforeUpdate -= DispatchInbox;
