@@ -90,10 +90,10 @@ namespace Example
         private void Status()
         {
             Console.WriteLine($"[Status] credits={_world.Terminal.groupCredits}");
+            CadaverGrowthAI growth = UnityEngine.Object.FindObjectOfType<CadaverGrowthAI>();
             foreach (PlayerControllerB p in _world.Players)
             {
                 GameObject remains = _world.RemainsOf(p);
-                CadaverGrowthAI growth = UnityEngine.Object.FindObjectOfType<CadaverGrowthAI>();
                 bool infected = growth != null && growth.playerInfections[Array.IndexOf(_world.Players, p)]?.backFlowers != null;
                 Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "[Status] {0,-8} client={1} {2,-5} health={3,-3} pos={4} remains={5} poison={6:0.00}{7}",
                     p.playerUsername, p.playerClientId, p.isPlayerDead ? "dead" : "alive", p.health, p.transform.position,

@@ -87,15 +87,7 @@ public class RagdollGrabbableObject : GrabbableObject
     public override void Start()
     {
         base.Start();
-        if (ragdoll == null && bodyID >= 0 && bodyID < StartOfRound.Instance.allPlayerScripts.Length)
-        {
-            DeadBodyInfo corpse = StartOfRound.Instance.allPlayerScripts[bodyID].deadBody;
-            if (corpse != null && corpse.grabBodyObject == null)
-            {
-                LinkRagdoll(corpse);
-            }
-        }
-
+        LinkOwnersCorpse();
         if (IsServer)
         {
             SendClientsBodyIdRpc(bodyID);
@@ -129,10 +121,16 @@ public class RagdollGrabbableObject : GrabbableObject
     {
         SendClientRpc(nameof(SendClientsBodyIdRpc), setBodyId);
         bodyID = setBodyId;
-        DeadBodyInfo corpse = setBodyId >= 0 && setBodyId < StartOfRound.Instance.allPlayerScripts.Length
-            ? StartOfRound.Instance.allPlayerScripts[setBodyId].deadBody
+        LinkOwnersCorpse();
+    }
+
+    /// <summary>Links this grabbable with the corpse of the player its body id names, if neither is linked yet.</summary>
+    private void LinkOwnersCorpse()
+    {
+        DeadBodyInfo corpse = ragdoll == null && bodyID >= 0 && bodyID < StartOfRound.Instance.allPlayerScripts.Length
+            ? StartOfRound.Instance.allPlayerScripts[bodyID].deadBody
             : null;
-        if (ragdoll == null && corpse != null && corpse.grabBodyObject == null)
+        if (corpse != null && corpse.grabBodyObject == null)
         {
             LinkRagdoll(corpse);
         }

@@ -51,6 +51,11 @@ public class StartOfRound : NetworkBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
+        CountLivingPlayers();
+    }
+
+    private void CountLivingPlayers()
+    {
         livingPlayers = 0;
         foreach (PlayerControllerB player in allPlayerScripts)
         {
@@ -105,15 +110,7 @@ public class StartOfRound : NetworkBehaviour
             }
         }
 
-        livingPlayers = 0;
-        foreach (PlayerControllerB player in allPlayerScripts)
-        {
-            if (player.isPlayerControlled && !player.isPlayerDead)
-            {
-                livingPlayers++;
-            }
-        }
-
+        CountLivingPlayers();
         allPlayersDead = false;
     }
 
