@@ -715,8 +715,10 @@ namespace UltimateRevive
                 return false;
             }
 
-            // Remove it either way so a stale hold cannot be reused later.
+            // Remove it either way so a stale hold cannot be reused later, and recompute its
+            // target so the shared snapshot no longer counts it.
             ActiveServerHolds.Remove(reviverPlayerId);
+            RecomputeAndBroadcastServerProgress(record.TargetPlayerClientId);
 
             // A hold on a different target is already removed above, so it is used up without
             // counting.

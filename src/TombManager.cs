@@ -291,12 +291,17 @@ namespace UltimateRevive
         }
 
         /// <summary>
-        /// The tomb mapping is dropped only when it still points at this object, so a late despawn
-        /// of an old tomb cannot remove a newer tomb for the same player. The player's deadBody is
-        /// cleared only while it still references the tomb body.
+        /// Nothing is dropped while the mapping points at another object, so a late despawn of an
+        /// old tomb cannot remove a newer tomb, its body or its radar target for the same player.
+        /// The player's deadBody is cleared only while it still references the tomb body.
         /// </summary>
         public static void OnNetworkTombDespawned(int playerClientId, GameObject tombObject)
         {
+            if (ActiveTombs.TryGetValue(playerClientId, out GameObject newer) && newer != tombObject)
+            {
+                return;
+            }
+
             if (TombDeadBodies.TryGetValue(playerClientId, out DeadBodyInfo body))
             {
                 PlayerControllerB ownerPlayer = PlayerLookup.GetPlayerByClientId(playerClientId);

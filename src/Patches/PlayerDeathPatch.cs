@@ -169,12 +169,22 @@ namespace UltimateRevive.Patches
         }
 
         [HarmonyPatch(nameof(PlayerControllerB.KillPlayer))]
+        [HarmonyPrefix]
+        private static void KillPlayerPrefix(PlayerControllerB __instance, out bool __state)
+        {
+            // Vanilla returns early for a player already dead, not owned or not allowed to die.
+            // __state tells the postfix whether the player was alive before the call.
+            __state = __instance != null && !__instance.isPlayerDead;
+        }
+
+        [HarmonyPatch(nameof(PlayerControllerB.KillPlayer))]
         [HarmonyPostfix]
-        private static void KillPlayerPostfix(PlayerControllerB __instance, bool spawnBody, CauseOfDeath causeOfDeath, int deathAnimation, Vector3 positionOffset)
+        private static void KillPlayerPostfix(PlayerControllerB __instance, bool spawnBody, CauseOfDeath causeOfDeath, int deathAnimation, Vector3 positionOffset, bool __state)
         {
             try
             {
-                if (!ReviveState.Active || __instance == null)
+                // Only a call that turned a living player dead is a death.
+                if (!ReviveState.Active || __instance == null || !__state || !__instance.isPlayerDead)
                     return;
 
                 int playerId = (int)__instance.playerClientId;
