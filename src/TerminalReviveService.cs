@@ -441,12 +441,12 @@ namespace UltimateRevive
 
             ReviveState.TerminalRevivesUsedThisRound++;
 
-            // These two results become the count and health values sent in the broadcast.
-            int currentReviveCount =
+            // These two results become the health and remaining revives sent in the broadcast.
+            int health =
                 ReviveLimits.IncrementReviveCountAndComputeHealth(
                     targetPlayerClientId);
 
-            int currentHealth =
+            int remainingRevives =
                 ReviveLimits.ConsumeRevive(
                     targetPlayerClientId);
 
@@ -458,8 +458,8 @@ namespace UltimateRevive
 
             ReviveNetworkManager.BroadcastRevive(
                 targetPlayerClientId,
-                currentReviveCount,
-                currentHealth,
+                health,
+                remainingRevives,
                 position,
                 isInsideFactory,
                 isInHangarShipRoom,
