@@ -147,7 +147,7 @@ namespace UltimateRevive
         // ================================
         public static void OnBloomKilled(CadaverBloomAI bloom, PlayerControllerB burstPlayer, CadaverGrowthAI growth, int bloomSlot)
         {
-            bool computed = false;
+            bool freedSlot = false;
             // The slot is freed only while it still holds this exact bloom, so a slot already
             // holding another bloom is left alone.
             if (growth != null && growth.bloomEnemies != null
@@ -155,13 +155,13 @@ namespace UltimateRevive
                 && ReferenceEquals(growth.bloomEnemies[bloomSlot], bloom))
             {
                 growth.bloomEnemies[bloomSlot] = null;
-                computed = true;
+                freedSlot = true;
                 Plugin.DebugLog($"[CadaverBloom] Freed bloom slot {bloomSlot}");
             }
 
             // Despawn the dead CadaverBloomAI's NetworkObject on the next
             // frame so it leaves the world.
-            if (computed && bloom != null && bloom.IsServer)
+            if (freedSlot && bloom != null && bloom.IsServer)
             {
                 Plugin.RunCoroutineSafe(DespawnDeadBloomNextFrame(bloom));
             }
@@ -221,18 +221,18 @@ namespace UltimateRevive
             PlayerDeathEntry entry = ReviveState.GetOrCreateEntry(playerClientId, burstPlayer);
             entry.CadaverBloom = null;
 
-            DeadBodyInfo doubledBody = burstPlayer.deadBody;
+            DeadBodyInfo vanillaBody = burstPlayer.deadBody;
 
             // When vanilla spawned a usable body, wire it as the revive body.
-            if (doubledBody != null && !TombManager.IsTombDeadBody(doubledBody))
+            if (vanillaBody != null && !TombManager.IsTombDeadBody(vanillaBody))
             {
-                ClassicBodyHandler.OnDeadBodySpawned(burstPlayer, doubledBody);
+                ClassicBodyHandler.OnDeadBodySpawned(burstPlayer, vanillaBody);
 
                 // Tries the grab object first, then the body root, then children including
                 // inactive ones.
-                RagdollGrabbableObject ragdoll = doubledBody.grabBodyObject as RagdollGrabbableObject
-                    ?? doubledBody.GetComponent<RagdollGrabbableObject>()
-                    ?? doubledBody.GetComponentInChildren<RagdollGrabbableObject>(true);
+                RagdollGrabbableObject ragdoll = vanillaBody.grabBodyObject as RagdollGrabbableObject
+                    ?? vanillaBody.GetComponent<RagdollGrabbableObject>()
+                    ?? vanillaBody.GetComponentInChildren<RagdollGrabbableObject>(true);
 
                 if (ragdoll != null)
                 {
@@ -253,7 +253,7 @@ namespace UltimateRevive
                 DeathStateSync.SendToClients(playerClientId);
             }
 
-            Plugin.Log?.LogInfo($"[CadaverBloom] KillEnemy handled for player={playerClientId} hasVanillaBody={(doubledBody != null)}");
+            Plugin.Log?.LogInfo($"[CadaverBloom] KillEnemy handled for player={playerClientId} hasVanillaBody={(vanillaBody != null)}");
         }
 
         // ================================

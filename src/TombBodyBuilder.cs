@@ -515,8 +515,8 @@ namespace UltimateRevive
 
             // Every MeshCollider in the hierarchy is disabled. The single box below replaces them
             // for collision.
-            foreach (MeshCollider hammerMesh in tombObject.GetComponentsInChildren<MeshCollider>(true))
-                hammerMesh.enabled = false;
+            foreach (MeshCollider meshCollider in tombObject.GetComponentsInChildren<MeshCollider>(true))
+                meshCollider.enabled = false;
 
             Transform physicsTransform = tombObject.transform.Find("TombCollision");
             if (physicsTransform == null)
