@@ -267,7 +267,7 @@ namespace UltimateRevive.Compat
             _aiStopMovingMethod = AccessTools.Method(lethalBotAiType, "StopMoving");
             _aiNpcControllerProp = AccessTools.Property(lethalBotAiType, "NpcController");
 
-            bool ok =
+            return
                 _botManagerInstanceProp != null &&
                 _isPlayerLethalBotIntMethod != null &&
                 _spawnLethalBotServerRpcMethod != null &&
@@ -276,8 +276,6 @@ namespace UltimateRevive.Compat
                 _statePlayerToReviveField != null &&
                 _stateReviveMethodField != null &&
                 _stateAiProp != null;
-
-            return ok;
         }
 
         /// <summary>
@@ -289,53 +287,53 @@ namespace UltimateRevive.Compat
             Type reviveStateType = AccessTools.TypeByName("LethalBots.AI.AIStates.RescueAndReviveState");
             Type lethalBotAiType = AccessTools.TypeByName("LethalBots.AI.LethalBotAI");
 
-            var patch1 = AccessTools.Method(reviveStateType, "IsAnyReviveModInstalled");
-            if (patch1 != null)
+            var isAnyReviveModInstalledMethod = AccessTools.Method(reviveStateType, "IsAnyReviveModInstalled");
+            if (isAnyReviveModInstalledMethod != null)
             {
                 harmony.Patch(
-                    patch1,
+                    isAnyReviveModInstalledMethod,
                     postfix: new HarmonyMethod(typeof(LethalBotsCompat), nameof(IsAnyReviveModInstalledPostfix)));
             }
 
-            // Static overload (ai, player, bool); patch3 below is the parameterless instance
+            // Static overload (ai, player, bool); the next one is the parameterless instance
             // overload.
-            var patch2 = AccessTools.Method(reviveStateType, "CanRevivePlayer", new[] { lethalBotAiType, typeof(PlayerControllerB), typeof(bool) });
-            if (patch2 != null)
+            var canRevivePlayerStaticMethod = AccessTools.Method(reviveStateType, "CanRevivePlayer", new[] { lethalBotAiType, typeof(PlayerControllerB), typeof(bool) });
+            if (canRevivePlayerStaticMethod != null)
             {
                 harmony.Patch(
-                    patch2,
+                    canRevivePlayerStaticMethod,
                     postfix: new HarmonyMethod(typeof(LethalBotsCompat), nameof(CanRevivePlayerStaticPostfix)));
             }
 
-            var patch3 = AccessTools.Method(reviveStateType, "CanRevivePlayer", Type.EmptyTypes);
-            if (patch3 != null)
+            var canRevivePlayerInstanceMethod = AccessTools.Method(reviveStateType, "CanRevivePlayer", Type.EmptyTypes);
+            if (canRevivePlayerInstanceMethod != null)
             {
                 harmony.Patch(
-                    patch3,
+                    canRevivePlayerInstanceMethod,
                     postfix: new HarmonyMethod(typeof(LethalBotsCompat), nameof(CanRevivePlayerInstancePostfix)));
             }
 
-            var patch4 = AccessTools.Method(lethalBotAiType, "LookingForPlayerToRevive", new[] { typeof(bool), typeof(bool) });
-            if (patch4 != null)
+            var lookingForPlayerToReviveMethod = AccessTools.Method(lethalBotAiType, "LookingForPlayerToRevive", new[] { typeof(bool), typeof(bool) });
+            if (lookingForPlayerToReviveMethod != null)
             {
                 harmony.Patch(
-                    patch4,
+                    lookingForPlayerToReviveMethod,
                     postfix: new HarmonyMethod(typeof(LethalBotsCompat), nameof(LookingForPlayerToRevivePostfix)));
             }
 
-            var patch5 = AccessTools.Method(reviveStateType, "DoAI");
-            if (patch5 != null)
+            var doAiMethod = AccessTools.Method(reviveStateType, "DoAI");
+            if (doAiMethod != null)
             {
                 harmony.Patch(
-                    patch5,
+                    doAiMethod,
                     prefix: new HarmonyMethod(typeof(LethalBotsCompat), nameof(DoAiPrefix)));
             }
 
-            var patch6 = AccessTools.Method(reviveStateType, "OnExitState");
-            if (patch6 != null)
+            var onExitStateMethod = AccessTools.Method(reviveStateType, "OnExitState");
+            if (onExitStateMethod != null)
             {
                 harmony.Patch(
-                    patch6,
+                    onExitStateMethod,
                     postfix: new HarmonyMethod(typeof(LethalBotsCompat), nameof(OnExitStatePostfix)));
             }
         }
