@@ -520,7 +520,7 @@ namespace UltimateRevive
 
             // Half of TombWidth and TombDepth (0.6 / 2 = 0.3, 0.35 / 2 = 0.175), with a 0.01 thin
             // slab. This way the cast tests the tombstone's footprint rather than a single point.
-            var halfExtents = new Vector3(0.3f, 0.01f, 0.175f);
+            var halfExtents = new Vector3(TombWidth / 2f, 0.01f, TombDepth / 2f);
             if (!Physics.BoxCast(origin, halfExtents, Vector3.down, out RaycastHit hit, Quaternion.identity, 120f, ~0, QueryTriggerInteraction.Ignore))
             {
                 return false;
