@@ -475,7 +475,7 @@ public static class ReviveHoverController
             entry = triggerEntry;
             replaceEntireTip = true;
             // The distance is known only when a native hit was captured. Otherwise it is null.
-            raycastDistance = _hasCapturedNativeHit ? nativeHit.distance : (float?)null;
+            raycastDistance = _hasCapturedNativeHit ? nativeHit.distance : null;
             return true;
         }
 

@@ -404,7 +404,7 @@ namespace UltimateRevive.Compat
                 // then not applied.
                 Bounds? shipBounds = StartOfRound.Instance?.shipBounds != null
                     ? StartOfRound.Instance.shipBounds.bounds
-                    : (Bounds?)null;
+                    : null;
 
                 foreach (var entry in ReviveState.GetAllEntries())
                 {

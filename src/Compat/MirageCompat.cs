@@ -90,7 +90,7 @@ namespace UltimateRevive.Compat
                     var existingId = _mimicIdField.GetValue(mimicComp);
                     // A non-Guid or unset value is replaced before MimicPlayer runs; an existing
                     // id is kept.
-                    if (existingId is not Guid || (Guid)existingId == Guid.Empty)
+                    if (existingId is not Guid existingGuid || existingGuid == Guid.Empty)
                         _mimicIdField.SetValue(mimicComp, Guid.NewGuid());
                 }
 
