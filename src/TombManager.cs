@@ -312,10 +312,7 @@ namespace UltimateRevive
                 TombDeadBodies.Remove(playerClientId);
             }
 
-            if (ActiveTombs.TryGetValue(playerClientId, out GameObject mapped) && mapped == tombObject)
-            {
-                ActiveTombs.Remove(playerClientId);
-            }
+            ActiveTombs.Remove(playerClientId);
 
             TombBodyBuilder.RemoveTombRadarTarget(playerClientId);
         }
